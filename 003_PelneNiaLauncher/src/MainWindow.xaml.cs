@@ -869,6 +869,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         OnPropertyChanged(nameof(ProgressVisibility));
     }
 
+    private void ModuleStoreButton_Click(object sender, RoutedEventArgs e)
+    {
+        var storeWindow = new ModuleStoreWindow { Owner = this };
+        storeWindow.ShowDialog();
+    }
+
     private void SettingsButton_Click(object sender, RoutedEventArgs e)
     {
         var settingsWindow = new SettingsWindow { Owner = this };

@@ -30,6 +30,33 @@ namespace PelneNia.Launcher.Services
             "PelneNia", "config.json");
         
         /// <summary>
+        /// 首次运行标记文件，与配置文件在同一目录
+        /// </summary>
+        private static string FirstRunMarkerPath => Path.Combine(
+            Path.GetDirectoryName(ConfigFilePath)!, "first-run.done");
+
+        /// <summary>
+        /// 是否首次运行（尚未调用 MarkFirstRunComplete）
+        /// </summary>
+        public static bool IsFirstRun => !File.Exists(FirstRunMarkerPath);
+
+        /// <summary>
+        /// 记下首次运行已完成
+        /// </summary>
+        public static void MarkFirstRunComplete()
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(FirstRunMarkerPath)!);
+                File.WriteAllText(FirstRunMarkerPath, DateTime.Now.ToString("O"));
+            }
+            catch (Exception)
+            {
+                // 写入失败忽略，下次启动仍视为首次运行
+            }
+        }
+
+        /// <summary>
         /// 加载配置
         /// </summary>
         public static AppConfig Load()
