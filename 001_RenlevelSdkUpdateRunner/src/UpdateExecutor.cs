@@ -14,6 +14,7 @@ public static class UpdateExecutor
     /// </summary>
     public static async Task<bool> ExecuteAsync(UpdateArguments args)
     {
+        string? appDir = null, backupDir = null;
         try
         {
             Console.WriteLine($"[Updater] 正在获取更新信息...");
@@ -85,8 +86,8 @@ public static class UpdateExecutor
             }
 
             Console.WriteLine($"[Updater] 正在备份旧版本...");
-            var appDir = args.AppDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            var backupDir = $"{appDir}_backup_{DateTime.Now:yyyyMMddHHmmss}";
+            appDir = args.AppDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            backupDir = $"{appDir}_backup_{DateTime.Now:yyyyMMddHHmmss}";
 
             if (Directory.Exists(appDir))
             {
@@ -113,7 +114,7 @@ public static class UpdateExecutor
             Console.WriteLine($"[Updater] 启动新版本...");
             ProcessManager.StartProcess(args.AppExeName, appDir);
 
-            _ = Task.Run(async () =>
+            await Task.Run(async () =>
             {
                 try
                 {
@@ -137,6 +138,19 @@ public static class UpdateExecutor
         {
             Console.WriteLine($"[Updater] 更新失败: {ex.Message}");
             Console.WriteLine($"[Updater] 异常类型: {ex.GetType().FullName}");
+            if (backupDir != null && Directory.Exists(backupDir))
+            {
+                try
+                {
+                    if (Directory.Exists(appDir)) Directory.Delete(appDir, true);
+                    Directory.Move(backupDir, appDir!);
+                    Console.WriteLine($"[Updater] 已恢复旧版本: {appDir}");
+                }
+                catch (Exception restoreEx)
+                {
+                    Console.WriteLine($"[Updater] 恢复旧版本失败: {restoreEx.Message}，备份保留在: {backupDir}");
+                }
+            }
             return false;
         }
     }

@@ -120,6 +120,20 @@ public class UpdaterTests
     }
 
     [Fact]
+    public async Task FailureAfterTheBackupRestoresTheOldVersion()
+    {
+        await using var stub = await TestServers.StartStubAsync();
+        var appDir = CreateOldApp();
+        var args = Args(stub.Url(), appDir);
+        args[Array.IndexOf(args, "sample-app.sh")] = "missing.sh";
+
+        var success = await UpdateExecutor.ExecuteAsync(UpdateArguments.Parse(args));
+
+        Assert.False(success);
+        AssertUntouched(appDir);
+    }
+
+    [Fact]
     public void RestoreFromBackupCopiesFilesAndFoldersAndSkipsMissingPaths()
     {
         var root = TestServers.NewTempDir();
