@@ -44,7 +44,10 @@ public partial class App : Application
     private void ShowRuntimeDownloadDialog()
     {
         var dialog = new RuntimeDownloadDialog { Owner = null }; // No owner since main window is not shown yet
+        // The dialog is the only window here, so closing it must not start shutdown.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         dialog.ShowDialog();
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
 
         // Saved only when the user opts out, so otherwise the check runs again on every launch.
         if (dialog.NeverRemind)

@@ -295,7 +295,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             // The exe name is passed bare and the folder separately. --force is passed as
             // lowercase "true" or "false".
             var args = $"--projectId toolbox --apiUrl https://api.toolbox-updates.example " +
-                      $"--appExePath \"{appExeName}\" --appDir \"{appDir}\" --force {isForce.ToString().ToLower()} " +
+                      $"--appExePath \"{appExeName}\" --appDir \"{Path.TrimEndingDirectorySeparator(appDir)}\" --force {isForce.ToString().ToLower()} " +
                       $"--preservePaths \"{preservePaths}\"";
 
             try
@@ -902,6 +902,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 if (result == MessageBoxResult.Yes)
                 {
                     await LoadProjectsAsync();
+                    await BatchInstallModulesAsync(_allProjects.Where(p => updates.Any(u => u.Item1.Id == p.Id)).ToList());
                 }
             }
         }

@@ -101,6 +101,7 @@ public class ProjectItemViewModel : INotifyPropertyChanged
             _forceUpdate = value;
             OnPropertyChanged(nameof(ForceUpdate));
             OnPropertyChanged(nameof(LaunchVisibility));
+            OnPropertyChanged(nameof(DownloadVisibility));
         }
     }
 
@@ -203,7 +204,7 @@ public class ProjectItemViewModel : INotifyPropertyChanged
     /// remains.
     /// </summary>
     public Visibility LaunchVisibility => (!IsInstalled || ForceUpdate) ? Visibility.Collapsed : Visibility.Visible;
-    public Visibility DownloadVisibility => (IsInstalled && !HasUpdate) ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility DownloadVisibility => (IsInstalled && !HasUpdate && !ForceUpdate) ? Visibility.Collapsed : Visibility.Visible;
     public Visibility InstalledLabelVisibility => IsInstalled ? Visibility.Visible : Visibility.Collapsed;
 
     public string FileSizeText => FormatFileSize(FileSize);
@@ -239,7 +240,7 @@ public class ProjectItemViewModel : INotifyPropertyChanged
                 Color.FromRgb(0xFF, 0x57, 0x22), // 深橙
                 Color.FromRgb(0x60, 0x7D, 0x8B), // 蓝灰
             };
-            int idx = Math.Abs(hash) % colors.Length;
+            int idx = Math.Abs(hash % colors.Length);
             var brush = new SolidColorBrush(colors[idx]);
             // Freezing makes the cached brush read-only, so it can be shared across tiles and
             // threads.

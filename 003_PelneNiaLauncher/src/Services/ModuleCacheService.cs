@@ -40,16 +40,16 @@ public class ModuleCacheService
         // broken cache exactly like a missing one.
         try
         {
-            // The lock is static, so every instance shares it, but SaveCacheAsync never takes it
-            // and a read can still overlap a write.
+            // The lock is static, so every instance shares it, and SaveCacheAsync writes under it,
+            // so a read never overlaps a write.
             lock (_lock)
             {
                 if (!File.Exists(CacheFilePath))
                     return null;
 
                 var json = File.ReadAllText(CacheFilePath);
-                // A file written without a SchemaVersion field deserializes with the property
-                // initializer's value, so it counts as current.
+                // A file written without a SchemaVersion field reads as version 0, so
+                // GetCachedOrEmpty treats it as stale.
                 return JsonSerializer.Deserialize<CachedModuleList>(json);
             }
         }
@@ -79,7 +79,7 @@ public class ModuleCacheService
             var json = JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true });
             // The file is overwritten in place, so a crash mid-write leaves truncated JSON that
             // ReadCache turns into null.
-            await File.WriteAllTextAsync(CacheFilePath, json);
+            await Task.Run(() => { lock (_lock) File.WriteAllText(CacheFilePath, json); });
         }
         catch (Exception) // 缓存写入异常时静默忽略
         {
@@ -96,6 +96,7 @@ public class ModuleCacheService
         return new CachedModuleList
         {
             CachedAt = DateTime.Now,
+            SchemaVersion = CurrentSchemaVersion,
             Modules = modules.Select(m => new CachedModuleInfo
             {
                 Id = m.Id,
@@ -157,7 +158,7 @@ public class ModuleCacheService
         /// 缓存格式版本
         /// 若与 CurrentSchemaVersion 不匹配则视为无效缓存
         /// </summary>
-        public int SchemaVersion { get; set; } = CurrentSchemaVersion;
+        public int SchemaVersion { get; set; }
 
         /// <summary>缓存的模块信息列表</summary>
         public List<CachedModuleInfo> Modules { get; set; } = new();

@@ -40,10 +40,10 @@ public static class RuntimeChecker
             // 备选检测方式：尝试加载 WPF 基础程序集
             try
             {
-                // Loading succeeds for the WPF assembly the current process already uses, so this
-                // also passes when the launcher itself runs on that runtime.
+                // The load binds to the WPF assembly the current process already uses, even a newer
+                // one, so only a 6.x result counts.
                 var test = System.Reflection.Assembly.Load("PresentationCore, Version=6.0.0.0, Culture=neutral, PublicKeyToken=31bf3856ad364e35");
-                if (test != null)
+                if (test != null && test.GetName().Version?.Major == 6)
                     return true;
             }
             catch

@@ -210,8 +210,8 @@ public partial class AboutWindow : Window
             return;
         }
         
-        // BaseDirectory ends with a separator, so appDir is passed quoted with a trailing
-        // backslash as given.
+        // BaseDirectory ends with a separator, which is trimmed from the quoted --appDir so the
+        // backslash does not escape the closing quote.
         var appDir = AppDomain.CurrentDomain.BaseDirectory;
         var appExePath = "PelneNia.Launcher.exe";
         var updaterPath = Path.Combine(appDir, "Renlevel.Updater.exe");
@@ -226,7 +226,7 @@ public partial class AboutWindow : Window
         // user-data file here, or an update will replace or remove it.
         var preservePaths = "account.json|BrowserCache|license.json|Exports|Logs|Feedback|Config/autoscripts.json|Config/theme.json";
         var arguments = $"--projectId toolbox --apiUrl {ApiBaseUrl} " +
-                       $"--appExePath \"{appExePath}\" --appDir \"{appDir}\" --force {isForce.ToString().ToLower()} " +
+                       $"--appExePath \"{appExePath}\" --appDir \"{Path.TrimEndingDirectorySeparator(appDir)}\" --force {isForce.ToString().ToLower()} " +
                        $"--preservePaths \"{preservePaths}\"";
         
         try
