@@ -22,8 +22,7 @@ public static class UpdateExecutor
             var url = $"{args.ApiUrl}/api/software/version?projectId={Uri.EscapeDataString(args.ProjectId)}&currentVersion=0.0.0";
             var response = await HttpClient.GetStringAsync(url);
 
-            string? downloadUrl = null;
-            downloadUrl = ExtractJsonValue(response, "downloadUrl");
+            var downloadUrl = ExtractJsonValue(response, "downloadUrl");
             if (string.IsNullOrEmpty(downloadUrl))
             {
                 downloadUrl = ExtractJsonValue(response, "lanzouUrl");
