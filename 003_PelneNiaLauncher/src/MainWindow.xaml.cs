@@ -229,9 +229,8 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 {
                     // For a forced update the dialog's answer decides startup. False means the
                     // updater was launched and the app is shutting down.
-                    var shouldContinue = await Dispatcher.InvokeAsync(() =>
+                    return await Dispatcher.InvokeAsync(() =>
                         LaunchToolboxUpdate(latestVersion ?? "", changelog ?? "", true));
-                    return shouldContinue;
                 }
 
                 // An optional update never blocks startup, so its result is ignored and true is

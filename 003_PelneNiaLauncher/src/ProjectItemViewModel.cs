@@ -182,12 +182,11 @@ public class ProjectItemViewModel : INotifyPropertyChanged
         }
 
         // 在模块目录中查找任意 .ico 文件
-        string dir = Path.Combine(modulesDir, Id);
-        if (Directory.Exists(dir))
+        if (Directory.Exists(moduleDir))
         {
             try
             {
-                string[] icons = Directory.GetFiles(dir, "*.ico", SearchOption.TopDirectoryOnly);
+                string[] icons = Directory.GetFiles(moduleDir, "*.ico", SearchOption.TopDirectoryOnly);
                 if (icons.Length > 0) return icons[0];
             }
             catch { }
